@@ -5,9 +5,9 @@ namespace CABInstallCustomAction
 {
     // Does the Windows Installer's part for the custom action: Install, then Commit, with the
     // parameters given as name=value (targetdir=/some/dir/).
-    static class Program
+    public static class Program
     {
-        static void Main(string[] args)
+        public static void Main(string[] args)
         {
             CABFileInstaller installer = new CABFileInstaller();
             installer.Context = new InstallContext(null, args);

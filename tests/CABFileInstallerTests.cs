@@ -1,6 +1,4 @@
 using System;
-using System.Collections;
-using System.Configuration.Install;
 using System.IO;
 using Microsoft.Win32;
 using Xunit;
@@ -27,11 +25,7 @@ namespace CABInstallCustomAction
 
         void Commit()
         {
-            CABFileInstaller installer = new CABFileInstaller();
-            installer.Context = new InstallContext(null, new[] { "targetdir=" + dir });
-            Hashtable state = new Hashtable();
-            installer.Install(state);
-            installer.Commit(state);
+            Program.Main(new[] { "targetdir=" + dir });
         }
 
         [Fact]
