@@ -33,6 +33,8 @@ namespace CABInstallCustomAction
         }
 
         private string appPath = null;
+        // Set by the worker when the manager can't be started; Commit throws it once the event is set.
+        private System.Exception taskError = null;
 
         public CABFileInstaller()
         {
@@ -77,6 +79,8 @@ namespace CABInstallCustomAction
                     // exits, so the database engine install starts only once the runtime install
                     // has finished.
                     ev.WaitOne();
+                    if (taskError != null)
+                        throw new System.Exception("Could not start " + appPath, taskError);
 
 
                     // Launch the install
@@ -84,6 +88,8 @@ namespace CABInstallCustomAction
                     p = new InstallParams(ev, "sql.ini");
                     ThreadPool.QueueUserWorkItem(new WaitCallback(RunInstallerTask), p);
                     ev.WaitOne();
+                    if (taskError != null)
+                        throw new System.Exception("Could not start " + appPath, taskError);
                 }
             }
             else
@@ -108,7 +114,16 @@ namespace CABInstallCustomAction
             Process process = new Process();
             process.StartInfo.FileName = appPath;
             process.StartInfo.Arguments = strIniParam;
-            process.Start();
+            try
+            {
+                process.Start();
+            }
+            catch (System.Exception e)
+            {
+                taskError = e;
+                ev.Set();
+                return;
+            }
 
             // This checks once a second whether the process has exited.
             while (process.HasExited != true)

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using Microsoft.Win32;
 using Xunit;
@@ -41,6 +42,13 @@ namespace CABInstallCustomAction
         public void CommitWithoutManagerKeyThrows()
         {
             Assert.Equal("ActiveSync Not Installed", Assert.Throws<Exception>(Commit).Message);
+        }
+
+        [Fact]
+        public void CommitWithStaleManagerPathThrows()
+        {
+            Registry.LocalMachine.CreateSubKey(AppKey).SetValue(null, dir + "ceappmgr.exe");
+            Assert.IsType<Win32Exception>(Assert.Throws<Exception>(Commit).InnerException);
         }
 
         [Fact]
