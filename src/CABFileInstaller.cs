@@ -70,6 +70,7 @@ namespace CABInstallCustomAction
                 // default value, nothing is installed and no error is raised.
                 object appValue = appReg.GetValue(null);
                 appPath = appValue != null ? appValue.ToString() : null;
+                appReg.Close();
                 if(appPath != null)
                 {
                     ev = new AutoResetEvent(false);
@@ -121,6 +122,7 @@ namespace CABInstallCustomAction
             catch (System.Exception e)
             {
                 taskError = e;
+                process.Dispose();
                 ev.Set();
                 return;
             }
@@ -132,6 +134,7 @@ namespace CABInstallCustomAction
                 Thread.Sleep(iWait);
             }
 
+            process.Dispose();
             ev.Set();
         }
 
