@@ -61,8 +61,7 @@ namespace CABInstallCustomAction
 
             AutoResetEvent ev;
             InstallParams p;
-            RegistryKey appReg = null;
-            appReg = Registry.LocalMachine.OpenSubKey(@"Software\microsoft\windows\currentversion\app paths\ceappmgr.exe");
+            RegistryKey appReg = Registry.LocalMachine.OpenSubKey(@"Software\microsoft\windows\currentversion\app paths\ceappmgr.exe");
 
             if (appReg != null)
             {
