@@ -101,8 +101,6 @@ namespace CABInstallCustomAction
         // Our thread task
         private void RunInstallerTask(object iparam)
         {
-            // Check for termination every second
-            int iWait = 0;
             InstallParams p = iparam as InstallParams;
             AutoResetEvent ev = p.Reset;
             // The target directory is joined to the ini name with no separator, so it must already
@@ -127,10 +125,9 @@ namespace CABInstallCustomAction
             }
 
             // This checks once a second whether the process has exited.
-            while (process.HasExited != true)
+            while (!process.HasExited)
             {
-                iWait = 1000;
-                Thread.Sleep(iWait);
+                Thread.Sleep(1000);
             }
 
             process.Dispose();
